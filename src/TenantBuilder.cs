@@ -9,8 +9,6 @@ using BRIVELIN.Core.Dependency;
 using BRIVELIN.Core.Exceptions;
 using BRIVELIN.EntityFrameworkCore.DbContexts;
 using BRIVELIN.EntityFrameworkCore.Extensions;
-using BRIVELIN.EntityFrameworkCore.Repository;
-using BRIVELIN.Payment.Dicts;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -87,7 +85,7 @@ namespace BRIVELIN.Common.Base
             services.AddEFCoreRespository();
 
             //redis
-            var redisConnStr = RedisHelper.Get(AppConst.RedisConnectionString(tenantId));
+            var redisConnStr = RedisHelper.Get(AppConst.ERPRedisConnectionString(tenantId));
             // The Redis string is not checked, so a missing value only surfaces when a client is
             // created. Scoped, so each lifetime scope gets its own client.
             services.AddScoped(provider => new CSRedisClient(redisConnStr));

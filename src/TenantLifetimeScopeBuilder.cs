@@ -6,7 +6,6 @@ using BRIVELIN.Common.Base.Models;
 using BRIVELIN.Core.Dependency;
 using BRIVELIN.Core.Exceptions;
 using BRIVELIN.EntityFrameworkCore.DbContexts;
-using BRIVELIN.EntityFrameworkCore.EntityRepositories;
 using BRIVELIN.EntityFrameworkCore.Extensions;
 using BRIVELIN.EntityFrameworkCore.Repositories;
 using BRIVELIN.Payment;

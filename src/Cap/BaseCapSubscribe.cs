@@ -1,7 +1,6 @@
 using DotNetCore.CAP;
 using BRIVELIN.Core.Dependency;
 using Autofac;
-using BRIVELIN.Common.Base.Models.Options;
 using Microsoft.Extensions.Options;
 using BRIVELIN.Common.Base.Models.Dtos.Cap;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,7 +12,7 @@ namespace BRIVELIN.Common.Base.Cap
         public void RunInLifeTimeScope(BaseCapMsgDto msgDto, Action<ILifetimeScope> execInScope, Action<IServiceCollection> execBeforeScope = null)
         {
             // Runs the callback inside the scope of the tenant named by org_id.
-            TenantBuilder.Build(msgDto.org_id, execInScope, execBeforeScope);
+            TenantLifetimeScopeBuilder.Build(msgDto.org_id, (scope, _) => execInScope(scope), execBeforeScope);
         }
     }
 }

@@ -35,14 +35,14 @@ namespace BRIVELIN.Common.Base.Job
                 var j_org_job_rel_repository = scope.Resolve<IRepository<OrgJobLog, long>>();
                 var fullClassName = this.GetType().FullName;
                 //查询所有租户
-                var org_job_list = j_org_job_rel_repository.SqlQueryAnonymousType(new
+                var org_job_list = j_org_job_rel_repository.SqlQueryAnonymousType(@$"SELECT r.org_id,r.sys_job_id,j.name AS sys_job_name FROM u_org_job_rel r
+JOIN sys_job j ON r.sys_job_id=j.id
+WHERE j.class_full_name=@class_full_name AND j.is_enabled=1;", new
                 {
                     org_id = Guid.Empty,
                     sys_job_id = (long)0,
                     sys_job_name = ""
-                }, @$"SELECT r.org_id,r.sys_job_id,j.name AS sys_job_name FROM u_org_job_rel r
-JOIN sys_job j ON r.sys_job_id=j.id
-WHERE j.class_full_name=@class_full_name AND j.is_enabled=1;", new { class_full_name = this.GetType().FullName });
+                }, new { class_full_name = this.GetType().FullName });
                 // Task.Run bodies add to this shared list concurrently, so every Add goes through
                 // lockObj.
                 var orgJobLogList = new List<OrgJobLog>();
@@ -66,11 +66,11 @@ WHERE j.class_full_name=@class_full_name AND j.is_enabled=1;", new { class_full_
                         logger.LogInformation(jobLog.content + " - 开始执行...");
                         if (execInScope is not null)
                         {
-                            TenantBuilder.Build(orgJob.org_id, execInScope, execBeforeScope);
+                            TenantLifetimeScopeBuilder.Build(orgJob.org_id, (scope, _) => execInScope(scope), execBeforeScope);
                         }
                         else if (execInScopeAsync is not null)
                         {
-                            await TenantBuilder.BuildAsync(orgJob.org_id, execInScopeAsync, execBeforeScope);
+                            await TenantLifetimeScopeBuilder.BuildAsync(orgJob.org_id, (scope, _) => execInScopeAsync(scope), execBeforeScope);
                         }
                         jobLog.content = jobLog.content + " - 已成功执行";
                         // Status 1 marks success and 99 marks failure.

@@ -77,10 +77,6 @@ WHERE j.class_full_name=@class_full_name AND j.is_enabled=1;", new
 				{
 					logger.LogInformation(jobLog.content + " - 开始执行...");
 
-					// The success text is added before the work runs; on failure the error text is
-					// appended after it.
-					jobLog.content = jobLog.content + " - 已成功执行";
-
 					if (execInScope != null)
 					{
 						TenantLifetimeScopeBuilder.Build(orgJob.org_id, execInScope, execBeforeScope);
@@ -94,6 +90,7 @@ WHERE j.class_full_name=@class_full_name AND j.is_enabled=1;", new
 						throw new BRIVELINException("未传递TenantBuilder.Build参数");
 					}
 
+					jobLog.content = jobLog.content + " - 已成功执行";
 					// 1 marks success and 99 marks failure in execute_status.
 					jobLog.execute_status = 1;
 					logger.LogInformation(jobLog.content);

@@ -516,10 +516,10 @@ WHERE c.store_id=@storeId AND c.no=@no", new { no = posNo, storeId = storeId });
 
 
 
-            // Only refunds with refund_status 2 count toward the limit, so refunds still in
-            // progress or failed do not use up the paid amount. For example, with 1000 paid and
+            // Only refunds with refund_status 3 (退款成功) count toward the limit, so refunds still
+            // in progress or failed do not use up the paid amount. For example, with 1000 paid and
             // 600 already refunded, a request for 500 is rejected.
-            var refundAmount = _repository.ExecuteSqlScalar<int>("SELECT SUM(refund_amount) FROM tb_sto_pay_refund_log WHERE pay_log_id=@pay_log_id AND store_id=@store_id AND refund_status=2",
+            var refundAmount = _repository.ExecuteSqlScalar<int>("SELECT SUM(refund_amount) FROM tb_sto_pay_refund_log WHERE pay_log_id=@pay_log_id AND store_id=@store_id AND refund_status=3",
                 new
                 {
                     pay_log_id = payLog.id,

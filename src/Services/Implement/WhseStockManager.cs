@@ -140,7 +140,7 @@ WHERE product_id IN ({string.Join(",", change_product_ids.Distinct())})");
             if (productIdList.Any())
             {
                 // Rows come from two queries, one by product and one by stock id. A row matched by
-                // both is added twice and counted twice in the sum.
+                // both is kept once, so it is counted once in the sum.
                 whseStockDtoList.AddRange(_repository.SqlQuery<WhseStockDto>($@"
 SELECT id,whse_id,area_id,shelf_id,specset,product_id,count FROM {AppConst.StoreWhseSKUStockTb(store_id)} 
 WHERE product_id IN ({string.Join(",", productIdList.Distinct())})"));
@@ -151,13 +151,14 @@ WHERE product_id IN ({string.Join(",", productIdList.Distinct())})"));
 SELECT id,whse_id,area_id,shelf_id,specset,product_id,count FROM {AppConst.StoreWhseSKUStockTb(store_id)} 
 WHERE id IN ({string.Join(",", stockIdList.Distinct())})"));
             }
+            whseStockDtoList = whseStockDtoList.DistinctBy(t => t.id).ToList();
             //检测逻辑值与物理值是否匹配
             bool is_changed = change_before_total + change_total == (long)whseStockDtoList.Sum(t => t.count);
             //plus=before+change
-            List<WhseStockChangeContentItemDto> changeContentItemList = new List<WhseStockChangeContentItemDto>();
             List<WhseStockChangeLog> insertWhseStockChangeLogList = new List<WhseStockChangeLog>();
             change_tuple_item_list.ForEach(tuple =>
             {
+                List<WhseStockChangeContentItemDto> changeContentItemList = new List<WhseStockChangeContentItemDto>();
                 tuple.Item2.ForEach(changeItem =>
                 {
                     WhseStockDto whseStockDto = null;
@@ -183,8 +184,8 @@ WHERE id IN ({string.Join(",", stockIdList.Distinct())})"));
                     {
                         return;
                     }
-                    // changeContentItemList is shared across tuples, so each later log's content
-                    // also holds the items of every earlier tuple.
+                    // changeContentItemList is made per tuple, so each log's content holds only
+                    // the items of its own business number.
                     changeContentItemList.Add(new WhseStockChangeContentItemDto()
                     {
                         after_num = (int)(whseStockDto.count),
