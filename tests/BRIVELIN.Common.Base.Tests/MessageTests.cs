@@ -96,7 +96,7 @@ namespace BRIVELIN.Common.Base.Tests
         public void PushBizChangeTemplateMsg_keeps_the_payload_in_redis_and_drops_repeats()
         {
             var title = "order " + Guid.NewGuid();
-            bool first = false, repeat = true, noCate = true, noOpenId = true;
+            bool first = false, repeat = true, noCate = true, noOpenId = true, noTemplate = true;
             string payload = null;
             TestHost.InTenant(scope =>
             {
@@ -105,6 +105,9 @@ namespace BRIVELIN.Common.Base.Tests
                 repeat = manager.PushBizChangeTemplateMsg(TestHost.OrgId, "order", "open-1", title, "shipped");
                 noCate = manager.PushBizChangeTemplateMsg(TestHost.OrgId, "", "open-1", title, "again");
                 noOpenId = manager.PushBizChangeTemplateMsg(TestHost.OrgId, "order", "", title, "again");
+                TestHost.Exec("backend_platform", "UPDATE tb_sys_config_param SET config_key='off' WHERE config_value='TPL-BIZ'");
+                noTemplate = manager.PushBizChangeTemplateMsg(TestHost.OrgId, "order", "open-1", title, "again");
+                TestHost.Exec("backend_platform", "UPDATE tb_sys_config_param SET config_key='wx_template_msg_业务变更通知' WHERE config_value='TPL-BIZ'");
                 var text = Assert.Single(WaitFor("push.template.msg", t => t.StartsWith(TestHost.OrgId.ToString())
                     && scope.Resolve<CSRedisClient>().Get("push_wxmp_template_msg_data:" + t.Split('|')[1])?.Contains(title) == true));
                 payload = scope.Resolve<CSRedisClient>().Get("push_wxmp_template_msg_data:" + text.Split('|')[1]);
@@ -114,6 +117,7 @@ namespace BRIVELIN.Common.Base.Tests
             Assert.False(repeat);
             Assert.False(noCate);
             Assert.False(noOpenId);
+            Assert.False(noTemplate);
             var dto = JsonDocument.Parse(payload).RootElement;
             Assert.Equal("TPL-BIZ", dto.GetProperty("templateId").GetString());
             Assert.Equal("open-1", dto.GetProperty("openId").GetString());
