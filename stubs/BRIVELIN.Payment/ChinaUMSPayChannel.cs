@@ -146,7 +146,7 @@ namespace BRIVELIN.Payment.PayChannel
                     .SelectMany(t => t.Refunds.Select(r => (type: "退货", amount: -r.Amount, time: r.Time)).Append((type: "消费", amount: t.Amount, time: t.CreateTime)))
                     .Where(r => r.time >= begin && r.time <= end.AddSeconds(1))
                     .OrderBy(r => r.time)
-                    .Select(r => new QueryRealTimeReportPageItemDto { transType = r.type, realTransAmt = r.amount, transTime = r.time.ToString(format) })
+                    .Select(r => new QueryRealTimeReportPageItemDto { transType = r.type, realTransAmt = r.amount })
                     .ToList();
             }
             return Task.FromResult(new QueryRealTimeReportOutputDto

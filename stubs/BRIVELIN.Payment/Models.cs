@@ -24,7 +24,7 @@ namespace BRIVELIN.Payment.Models.ChinaUMSPay
         public string srcReserved { get; set; }
         public string orderDesc { get; set; }
         public string ip { get; set; }
-        public string invocationMode { get; set; } = "ASYNC";
+        public string invocationMode { get; set; }
     }
 
     public class SubmitPayOutputDto : TransOutputBase
@@ -99,7 +99,6 @@ namespace BRIVELIN.Payment.Models.ChinaUMSPay
     {
         public string transType { get; set; }
         public decimal realTransAmt { get; set; }
-        public string transTime { get; set; }
     }
 
     public class BuildH5PayUrlInputDto

@@ -119,7 +119,7 @@ namespace BRIVELIN.Common.Base.Tests
 INSERT INTO u_org_store (id, org_id) VALUES (1, @OrgId), (2, @OrgId);
 INSERT INTO u_org_employee (org_id, login_name, pass_word, is_backend, status) VALUES (@OrgId, 'backend-admin', 'secret', 1, 1);
 INSERT INTO tb_sys_config_param (config_key, config_value) VALUES ('scope_probe', 'platform'), ('wx_template_msg_业务变更通知', 'TPL-BIZ');",
-                new { OrgId = OrgId.ToString(), BrokenOrgId = BrokenOrgId.ToString() });
+                new { OrgId = OrgId.ToString() });
             for (var i = 0; i < Jobs.Length; i++)
             {
                 Exec("backend_platform", @"INSERT INTO sys_job (id, name, class_full_name, is_enabled) VALUES (@id, @name, @cls, 1);

@@ -26,16 +26,22 @@ namespace BRIVELIN.Core.Dependency
             return Container.Resolve<T>();
         }
 
-        /// <summary>
-        /// 本库及引用本库的程序集中的类型
-        /// </summary>
-        internal static IEnumerable<Type> AppTypes()
+        private static readonly Lazy<Type[]> _appTypes = new(() =>
         {
             var own = typeof(IocManager).Assembly;
             return AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => a == own || a.GetReferencedAssemblies().Any(n => n.Name == own.GetName().Name))
                 .SelectMany(a => a.GetTypes())
-                .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition);
+                .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition)
+                .ToArray();
+        });
+
+        /// <summary>
+        /// 本库及引用本库的程序集中的类型：首次调用时扫描一次，每个租户生命域不再重复扫描
+        /// </summary>
+        internal static IEnumerable<Type> AppTypes()
+        {
+            return _appTypes.Value;
         }
     }
 }
