@@ -6,6 +6,7 @@ using BRIVELIN.Common.Base.Services.Interface;
 using BRIVELIN.Core.Dependency;
 using BRIVELIN.Core.Exceptions;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Testing;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -38,6 +39,12 @@ namespace BRIVELIN.Common.Base.Tests
             Assert.NotEqual(token, refreshed);
             Thread.Sleep(1500); // the stand-in's tokens last 11 s, cached 10 s less
             Assert.NotEqual(refreshed, api.GetBackendAccessToken(TestHost.OrgId));
+
+            var logs = string.Join("\n", InRoot(s => s.Resolve<FakeLogCollector>()).GetSnapshot().Select(r => r.Message));
+            Assert.Contains("\"pass_word\":\"***\"", logs);
+            Assert.DoesNotContain("secret", logs);
+            Assert.DoesNotContain(token, logs);
+            Assert.DoesNotContain(refreshed, logs);
 
             var noUser = Assert.Throws<ArgumentException>(() => api.GetBackendAccessToken(TestHost.BrokenOrgId));
             Assert.Equal($"[{TestHost.BrokenOrgId}]未找到后台账号", noUser.Message);

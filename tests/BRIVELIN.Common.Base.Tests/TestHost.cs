@@ -59,6 +59,7 @@ namespace BRIVELIN.Common.Base.Tests
                 .ConfigureServices(services =>
                 {
                     services.AddHttpClient();
+                    services.AddFakeLogging();
                     services.AddCap(cap =>
                     {
                         cap.UsePostgreSql("Host=127.0.0.1;Database=backend_cap;Username=backend;Password=backend");

@@ -14,6 +14,7 @@ using Newtonsoft.Json.Converters;
 using System;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 
 namespace BRIVELIN.Common.Base.Services.Implement
@@ -213,7 +214,7 @@ namespace BRIVELIN.Common.Base.Services.Implement
             HttpMethod method = HttpMethod.Post;
 
             var reqId = Guid.NewGuid().ToString("N");
-            _logger.LogInformation($"[{reqId}]请求地址：{url},请求参数：{reqBody}");
+            _logger.LogInformation($"[{reqId}]请求地址：{url},请求参数：{HideSecrets(reqBody)}");
 
             var request = new HttpRequestMessage(method, url);
 
@@ -237,12 +238,19 @@ namespace BRIVELIN.Common.Base.Services.Implement
             response.EnsureSuccessStatusCode();
 
             var result = response.Content.ReadAsStringAsync().Result;
-            _logger.LogInformation($"[{reqId}]响应数据：{result}");
+            _logger.LogInformation($"[{reqId}]响应数据：{HideSecrets(result)}");
             if (result == null)
             {
                 throw new Exception("响应为空");
             }
             return result;
+        }
+        /// <summary>
+        /// 日志中隐去登录密码与AccessToken的值
+        /// </summary>
+        private static string HideSecrets(string json)
+        {
+            return Regex.Replace(json, @"(""(?:pass_word|access_token)""\s*:\s*)""(?:[^""\\]|\\.)*""", "$1\"***\"");
         }
         /// <summary>
         /// Get请求
