@@ -1,7 +1,7 @@
 // Stand-in for the outside payment gateway (see README.md). It keeps the trades it was sent in this
-// process, by merchant order id, and answers from them. It answers unpaid: a trade is paid only
-// when PayTrade is called, which nothing but a test does. Bad input gets an error code, never an
-// exception. No key or signature of the real gateway is used.
+// process, by merchant order id, and answers from them; only the app that opened a trade finds it.
+// It answers unpaid: a trade is paid only when PayTrade is called, which nothing but a test does.
+// Bad input gets an error code, never an exception. No key or signature of the real gateway is used.
 using BRIVELIN.Payment.Models.ChinaUMSPay;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -13,7 +13,7 @@ namespace BRIVELIN.Payment.PayChannel
     {
         private class Trade
         {
-            public string MerchantOrderId, MerchantCode, TerminalCode, InstMid, WalletName, SubOpenId;
+            public string AppId, MerchantOrderId, MerchantCode, TerminalCode, InstMid, WalletName, SubOpenId;
             public int Amount;
             public DateTime CreateTime;
             public bool Paid;
@@ -23,12 +23,13 @@ namespace BRIVELIN.Payment.PayChannel
 
         private static readonly Dictionary<string, Trade> Trades = new();
 
-        private string _appKey;
+        private string _appId, _appKey;
 
         private static string NewId() => Guid.NewGuid().ToString("N");
 
         public void InitApp(string appId, string appKey)
         {
+            _appId = appId;
             _appKey = appKey;
         }
 
@@ -48,20 +49,21 @@ namespace BRIVELIN.Payment.PayChannel
             }
         }
 
-        private static Trade Find(string merchantOrderId)
+        private Trade Find(string merchantOrderId)
         {
             lock (Trades)
             {
-                return merchantOrderId != null && Trades.TryGetValue(merchantOrderId, out var trade) ? trade : null;
+                return merchantOrderId != null && Trades.TryGetValue(merchantOrderId, out var trade) && trade.AppId == _appId ? trade : null;
             }
         }
 
-        private static bool Open(Trade trade)
+        private bool Open(Trade trade)
         {
             lock (Trades)
             {
                 if (string.IsNullOrEmpty(trade.MerchantOrderId) || trade.Amount <= 0) return false;
                 if (Trades.TryGetValue(trade.MerchantOrderId, out var old) && old.Paid) return false;
+                trade.AppId = _appId;
                 trade.CreateTime = DateTime.Now;
                 Trades[trade.MerchantOrderId] = trade;
                 return true;

@@ -80,6 +80,25 @@ namespace BRIVELIN.Common.Base.Tests
         }
 
         [Fact]
+        public async Task A_retried_payment_on_a_till_of_another_pay_app_is_queried_refunded_and_reported_through_that_app()
+        {
+            var start = DateTime.Now.AddSeconds(-1);
+            var orderNo = OrderNo("0009");
+            Assert.False((await Pay(m => m.ScanCodePayOrderAsync(1, new PayOrderAsyncInputDto { order_no = orderNo, pay_amount = 5, pay_code = "" }))).Success);
+            Assert.True((await Pay(m => m.ScanCodePayOrderAsync(1, new PayOrderAsyncInputDto { order_no = orderNo, pay_amount = 5, pay_code = "134567890123456789" }))).Success);
+            ChinaUMSPayChannel.PayTrade(orderNo);
+
+            Assert.True((await Pay(m => m.QueryPayAsync(1, orderNo))).Data.isPaySuccess);
+            Assert.Equal(new[] { 2, 1 }, TestHost.Query<int>("backend_tenant", "SELECT status FROM tb_sto_pay_log WHERE source_biz_no=@orderNo ORDER BY id", new { orderNo }));
+            Assert.True((await Pay(m => m.RefundPayAsync(1, new RefundOrderAsyncInputDto { order_no = orderNo, refund_amount = 2 }))).Success);
+
+            var report = (await Pay(m => m.QueryRealTimeSummaryReport(1, "0009", start, DateTime.Now.AddMinutes(1)))).Data;
+            Assert.Equal(("M003", "T-POS9"), (report.mchntNo, report.termNo));
+            var sale = report.items.Single(i => i.transType == "消费");
+            Assert.Equal((1, 500m), (sale.transQty, sale.transAmt));
+        }
+
+        [Fact]
         public async Task Real_time_summary_report_reads_every_page_of_the_tills_terminal()
         {
             var start = DateTime.Now.AddSeconds(-1);
@@ -116,6 +135,18 @@ namespace BRIVELIN.Common.Base.Tests
             Assert.Equal(1, PayLog(orderNo).status);
 
             Assert.Equal("订单号和支付单号不能同时为空", (await Pay(m => m.QueryRemotePayAsync())).Message);
+        }
+
+        [Fact]
+        public async Task Remote_query_by_order_number_reads_the_latest_link_of_a_retried_order()
+        {
+            var orderNo = "H5" + Guid.NewGuid().ToString("N");
+            for (var i = 0; i < 2; i++)
+            {
+                await Pay(m => Task.FromResult(m.BuildAlipayPayH5Url(1, new BuildAlipayPayH5InputDto { order_no = orderNo, pay_amount = 3 })));
+            }
+            ChinaUMSPayChannel.PayTrade("S1" + orderNo + "_1");
+            Assert.True((await Pay(m => m.QueryRemotePayAsync(orderNo))).Data.isPaySuccess);
         }
 
         [Fact]

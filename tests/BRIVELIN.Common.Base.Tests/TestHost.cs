@@ -131,12 +131,12 @@ INSERT INTO u_org_job_rel (org_id, sys_job_id) VALUES (@OrgId, @id), (@BrokenOrg
 DELETE FROM tb_sto_pay_teriminal_pos_rel; DELETE FROM tb_sto_whse_sku_stock1; DELETE FROM tb_mkt_base; DELETE FROM tb_mkt_book_fair;
 INSERT INTO tb_sys_config_param (config_key, config_value) VALUES ('scope_probe', 'tenant'), ('cfg_obj', '{""a"":7,""b"":""x""}'), ('cfg_list', '[{""a"":1},{""a"":2}]');
 INSERT INTO tb_sto_store (id) VALUES (1), (2);
-INSERT INTO tb_sto_pos (id, store_id, no) VALUES (7, 1, '0007'), (8, 1, '0008');
-INSERT INTO tb_sto_pay_base (id, store_id, app_id, app_key, source_no, is_enabled) VALUES (1, 1, 'app-1', 'key-1', 'S1', 1), (2, 2, 'app-2', 'key-2', 'S2', 0);
+INSERT INTO tb_sto_pos (id, store_id, no) VALUES (7, 1, '0007'), (8, 1, '0008'), (9, 1, '0009');
+INSERT INTO tb_sto_pay_base (id, store_id, app_id, app_key, source_no, is_enabled) VALUES (1, 1, 'app-1', 'key-1', 'S1', 1), (2, 2, 'app-2', 'key-2', 'S2', 0), (3, 1, 'app-3', 'key-3', 'S3', 1);
 INSERT INTO tb_sto_pay_terminal (id, store_id, pay_app_id, merchant_code, terminal_code, channel, order_index, is_enabled) VALUES
  (1, 1, 1, 'M001', 'T-DEFAULT', NULL, 0, 1), (2, 1, 1, 'M001', 'T-POS7', NULL, 1, 1), (3, 1, 1, 'M001', 'T-POS8', NULL, 2, 1),
- (4, 1, 1, 'M001', 'T-H5', 0, 3, 1), (5, 2, 2, 'M002', 'T-S2', NULL, 0, 1);
-INSERT INTO tb_sto_pay_teriminal_pos_rel (pos_id, pay_teriminal_id) VALUES (7, 2), (8, 3);
+ (4, 1, 1, 'M001', 'T-H5', 0, 3, 1), (5, 2, 2, 'M002', 'T-S2', NULL, 0, 1), (6, 1, 3, 'M003', 'T-POS9', NULL, 4, 1);
+INSERT INTO tb_sto_pay_teriminal_pos_rel (pos_id, pay_teriminal_id) VALUES (7, 2), (8, 3), (9, 6);
 INSERT INTO tb_sto_whse_sku_stock1 (id, whse_id, area_id, shelf_id, specset, product_id, count) VALUES
  (1, 1, 1, 1, NULL, 100, 10), (2, 1, 1, 1, 'S', 100, 5), (3, 1, 1, 1, NULL, 200, 7);
 INSERT INTO tb_mkt_base (id, s_time, e_time, is_enable) VALUES (1, NOW() - INTERVAL 1 HOUR, NOW() + INTERVAL 1 HOUR, 1), (2, NOW() - INTERVAL 1 HOUR, NOW() + INTERVAL 1 HOUR, 0);

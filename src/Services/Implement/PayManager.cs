@@ -124,8 +124,13 @@ ORDER BY order_index
                 var now = DateTime.Now;
                 var isRefreshCache = false;
                 // The cache is keyed on both POS number and store, because the same POS number can
-                // exist in several stores.
-                var posTerminalCache = _terminalPosList.FirstOrDefault(x => x.Item1 == posNo && x.Item2 == storeId);
+                // exist in several stores. It is read under the same lock as it is written, and an
+                // expired entry is dropped before it is loaded again.
+                Tuple<string, long, string, DateTime> posTerminalCache;
+                lock (_lockObj)
+                {
+                    posTerminalCache = _terminalPosList.FirstOrDefault(x => x.Item1 == posNo && x.Item2 == storeId);
+                }
                 if (posTerminalCache == null)
                 {
                     isRefreshCache = true;
@@ -133,6 +138,10 @@ ORDER BY order_index
                 else if (posTerminalCache.Item4 < now)
                 {
                     isRefreshCache = true;
+                    lock (_lockObj)
+                    {
+                        _terminalPosList.Remove(posTerminalCache);
+                    }
                 }
                 else
                 {
@@ -174,7 +183,11 @@ ORDER BY order_index
             string terminalCode = null;
             // This works like the POS cache, keyed on channel and store, but with a one-day
             // sliding expiry.
-            var posTerminalCache = _terminalChannelList.FirstOrDefault(x => x.Item1 == channel && x.Item2 == storeId);
+            Tuple<EnumPayTerminalChannel, long, string, DateTime> posTerminalCache;
+            lock (_lockObj)
+            {
+                posTerminalCache = _terminalChannelList.FirstOrDefault(x => x.Item1 == channel && x.Item2 == storeId);
+            }
             var now = DateTime.Now;
             var isRefreshCache = false;
             if (posTerminalCache == null)
@@ -184,6 +197,10 @@ ORDER BY order_index
             else if (posTerminalCache.Item4 < now)
             {
                 isRefreshCache = true;
+                lock (_lockObj)
+                {
+                    _terminalChannelList.Remove(posTerminalCache);
+                }
             }
             else
             {
@@ -396,23 +413,21 @@ WHERE c.store_id=@storeId AND c.no=@no", new { no = posNo, storeId = storeId });
         public async Task<CallResult<QueryPayAsyncOutputDto>> QueryPayAsync(long store_id, string order_no)
         {
             IPayChannel payChannel = new ChinaUMSPayChannel();
-            // The app credentials come from the store's default setting, while the merchant and
-            // terminal sent come from the stored log. This relies on every terminal of a store
-            // sharing one app id and key.
-            var paySetting = GetPaySetting(store_id);
+            // Retries insert another log for the same order number, so the latest attempt is
+            // queried.
+            var entity = await _storePayLogRepository.AsTracking().OrderByDescending(x => x.id).FirstOrDefaultAsync(x => x.source_biz_no == order_no && x.store_id == store_id);
+            if (entity == null)
+            {
+                throw new BRIVELINException("订单不存在", EnumStateCode.FAIL);
+            }
+            // The app credentials, merchant and terminal all come from the terminal stored on the
+            // log, since the terminals of a store may belong to different apps.
+            var paySetting = GetPaySetting(store_id, entity.terminal_code);
             if (paySetting == null)
             {
                 throw new BRIVELINException("支付配置不存在", EnumStateCode.FAIL);
             }
             payChannel.InitApp(paySetting.app_id, paySetting.app_key);
-            // SingleOrDefault throws if the store has more than one log for the order number.
-            // Because retries insert another log for the same order number, a second attempt makes
-            // this query fail.
-            var entity = await _storePayLogRepository.AsTracking().SingleOrDefaultAsync(x => x.source_biz_no == order_no && x.store_id == store_id);
-            if (entity == null)
-            {
-                throw new BRIVELINException("订单不存在", EnumStateCode.FAIL);
-            }
             QueryPayInputDto input = new QueryPayInputDto()
             {
                 merchantCode = entity.merchant_code,
@@ -485,19 +500,19 @@ WHERE c.store_id=@storeId AND c.no=@no", new { no = posNo, storeId = storeId });
         public async Task<CallResult<string>> RefundPayAsync(long store_id, RefundOrderAsyncInputDto inputDto)
         {
             IPayChannel payChannel = new ChinaUMSPayChannel();
-            var paySetting = GetPaySetting(store_id);
+            // Of several logs for one order number, the paid one is refunded, else the latest.
+            var payLog = _storePayLogRepository.AsNoTracking().OrderByDescending(x => x.status == (int)EnumStorePayLogStatus.支付成功).ThenByDescending(x => x.id).FirstOrDefault(x => x.source_biz_no == inputDto.order_no && x.store_id == store_id);
+            if (payLog == null)
+            {
+                throw new BRIVELINException("订单不存在", EnumStateCode.FAIL);
+            }
+            // The refund goes through the app of the terminal that took the payment.
+            var paySetting = GetPaySetting(store_id, payLog.terminal_code);
             if (paySetting == null)
             {
                 throw new BRIVELINException("支付配置不存在", EnumStateCode.FAIL);
             }
             payChannel.InitApp(paySetting.app_id, paySetting.app_key);
-            // A store with several logs for one order number makes SingleOrDefault throw here as
-            // well.
-            var payLog = _storePayLogRepository.AsNoTracking().SingleOrDefault(x => x.source_biz_no == inputDto.order_no && x.store_id == store_id);
-            if (payLog == null)
-            {
-                throw new BRIVELINException("订单不存在", EnumStateCode.FAIL);
-            }
             var entity = new StorePayRefundLog
             {
                 store_id = store_id,
@@ -590,15 +605,15 @@ WHERE c.store_id=@storeId AND c.no=@no", new { no = posNo, storeId = storeId });
         public async Task<CallResult<QueryRealTimeSummaryReportOutputDto>> QueryRealTimeSummaryReport(long store_id,string pos_no, DateTime start_time ,DateTime end_time)
         {
             IPayChannel payChannel = new ChinaUMSPayChannel();
-            var paySetting = GetPaySetting(store_id);
+            // The terminal comes straight from the POS number lookup without the cache, and may be
+            // null; its app and merchant are used, else the store's default.
+            var termNo = GetTerminalCodeByPosNo(store_id, pos_no);
+            var paySetting = GetPaySetting(store_id, termNo);
             if (paySetting == null)
             {
                 throw new BRIVELINException("支付配置不存在", EnumStateCode.FAIL);
             }
             payChannel.InitApp(paySetting.app_id, paySetting.app_key);
-            // The terminal comes straight from the POS number lookup without the cache, and may be
-            // null.
-            var termNo = GetTerminalCodeByPosNo(store_id, pos_no);
             // Pages are fetched from index 0, 20 rows at a time, until the channel reports
             // finalPage "y". Any failed page aborts the whole report with an exception.
             var pageIndex = 0;
@@ -855,9 +870,9 @@ WHERE c.store_id=@storeId AND c.no=@no", new { no = posNo, storeId = storeId });
             StorePayLog entity = null; 
             if (!string.IsNullOrEmpty(orderNo))
             {
-                // These lookups do not filter by store. The order-number lookup throws when an
-                // order has more than one log, for example after a retry.
-                entity = await _storePayLogRepository.AsTracking().SingleOrDefaultAsync(x => x.source_biz_no == orderNo);
+                // These lookups do not filter by store. An order with more than one log, for
+                // example after a retry, is queried by its latest attempt.
+                entity = await _storePayLogRepository.AsTracking().OrderByDescending(x => x.id).FirstOrDefaultAsync(x => x.source_biz_no == orderNo);
             }
             else if (!string.IsNullOrEmpty(payOrderNo))
             {
