@@ -79,6 +79,21 @@ namespace BRIVELIN.Common.Base.Tests
             Assert.Equal(77, data.GetProperty("user_id").GetInt64());
             Assert.Equal(12.5m, data.GetProperty("amount").GetDecimal());
             Assert.Equal(1, data.GetProperty("type").GetInt32());
+
+            var root = IocManager.Container;
+            TestHost.InTenant(scope =>
+            {
+                var manager = scope.Resolve<IMemberManager>();
+                IocManager.Container = new ContainerBuilder().Build(); // no message broker to publish to
+                try
+                {
+                    Assert.ThrowsAny<Exception>(() => manager.UpdateMbrACAccount(TestHost.OrgId, 1, 77, 1m, orderNo, "lost"));
+                }
+                finally
+                {
+                    IocManager.Container = root;
+                }
+            });
         }
 
         [Fact]

@@ -213,8 +213,8 @@ public class MemberManager : IMemberManager, IDependency
     // 异步修改会员电子账户
     public void UpdateMbrACAccount(Guid orgId, int type, long user_id, decimal amount, string order_no, string remark)
     {
-        // Failures are only logged and not rethrown, so the caller cannot tell whether the change
-        // message was published.
+        // Failures are logged and rethrown, so the caller knows the change message was not
+        // published.
         try
         {
             using var scope = IocManager.Container.BeginLifetimeScope();
@@ -225,6 +225,7 @@ public class MemberManager : IMemberManager, IDependency
         catch (Exception ex)
         {
             _logger.LogError("更新会员储值卡账户发生错误:" + ex.Message);
+            throw;
         }
     }
 
@@ -244,9 +245,9 @@ public class MemberManager : IMemberManager, IDependency
     /// <returns></returns>
     private static string GetRandomNum(int len)
     {
-        // Seeding from the current ticks means calls within the same tick get the same digits, so
-        // two serial numbers made in the same hundredth of a second can match.
-        var Random = new Random((int)DateTime.Now.Ticks);
+        // The shared generator is seeded once, so calls made in the same tick still get
+        // different digits.
+        var Random = System.Random.Shared;
         string code = "";
         for (int i = 0; i < len; i++)
         {
