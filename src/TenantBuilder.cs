@@ -140,7 +140,7 @@ namespace BRIVELIN.Common.Base
             services.InjetServices(tenantId);
 
             using var scope = BuildLifetimeScope(services);
-            await execInScope?.Invoke(scope, tenantId);
+            await (execInScope?.Invoke(scope, tenantId) ?? Task.CompletedTask);
         }
     }
 }

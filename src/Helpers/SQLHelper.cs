@@ -90,8 +90,9 @@ namespace BRIVELIN.Common.Base.Helpers
 			// SQL Server 单条语句最多支持2100个参数，按批次拆分执行
 			const int maxParameterCount = 2000;
 			// With 7 columns, 2000/7 gives 285 rows per statement, which keeps each statement
-			// under the parameter limit.
-			var batchSize = Math.Max(1, maxParameterCount / Math.Max(1, colList.Count));
+			// under the parameter limit; a statement never holds more than the 1000 rows that one
+			// VALUES clause allows.
+			var batchSize = Math.Min(1000, Math.Max(1, maxParameterCount / Math.Max(1, colList.Count)));
 
 			foreach (var batch in entityList.Chunk(batchSize))
 			{

@@ -64,12 +64,13 @@ namespace BRIVELIN.Common.Base.Services.Implement
                     sb.Append($"{item.Name}={HttpUtility.UrlEncode(item.GetValue(param)?.ToString())}&");
                 }
 
-                // A url already ending in "?" gets the pairs appended with no extra separator.
-                if (!url.EndsWith("?") && !url.EndsWith("&"))
+                // A url without a query gets "?", one with a query gets "&", and one already ending
+                // in "?" or "&" gets the pairs appended with no extra separator.
+                if (!url.Contains('?'))
                 {
                     sb.Insert(0, "?");
                 }
-                else if (url.EndsWith("&"))
+                else if (!url.EndsWith("?") && !url.EndsWith("&"))
                 {
                     sb.Insert(0, "&");
                 }

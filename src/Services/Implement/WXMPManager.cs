@@ -58,12 +58,13 @@ namespace BRIVELIN.Common.Base.Services.Implement
                     if (isDeduplication)
                     {
                         var redisKey = "push_wxmp_template_msg_repeat:" + keyValue;
-                        if (_redisClient.Exists(redisKey))
+                        // The key is set only if absent, in one call, so two identical pushes at once
+                        // cannot both pass.
+                        if (!_redisClient.Set(redisKey, 1, deduplicationOfSecond, RedisExistence.Nx))
                         {
                             logger.LogWarning("已触发防重:" + title + "|" + content);
                             return false;
                         }
-                        _redisClient.Set(redisKey, 1, deduplicationOfSecond);
                     }
                     else
                     {
