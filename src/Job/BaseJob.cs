@@ -40,7 +40,7 @@ JOIN sys_job j ON r.sys_job_id=j.id
 WHERE j.class_full_name=@class_full_name AND j.is_enabled=1;", new
                 {
                     org_id = Guid.Empty,
-                    sys_job_id = (long)0,
+                    sys_job_id = 0L,
                     sys_job_name = ""
                 }, new { class_full_name = this.GetType().FullName });
                 // Task.Run bodies add to this shared list concurrently, so every Add goes through
