@@ -32,7 +32,7 @@ namespace BRIVELIN.Common.Base
         /// </summary>
         /// <param name="services"></param>
         /// <param name="tenantId"></param>
-        private static void InjetServices(this IServiceCollection services, Guid tenantId)
+        private static void InjectServices(this IServiceCollection services, Guid tenantId)
         {
             // Configuration and the CAP publisher come from the root container, so every tenant
             // scope shares the same instances.
@@ -110,7 +110,7 @@ namespace BRIVELIN.Common.Base
 
         /// <summary>
         /// execBeforeScope runs first, so its registrations take precedence over the TryAdd ones in
-        /// InjetServices.
+        /// InjectServices.
         /// </summary>
         internal static void Build(Guid tenantId, Action<ILifetimeScope, Guid> execInScope, Action<IServiceCollection> execBeforeScope = null)
         {
@@ -118,7 +118,7 @@ namespace BRIVELIN.Common.Base
 
             execBeforeScope?.Invoke(services);
 
-            services.InjetServices(tenantId);
+            services.InjectServices(tenantId);
 
             // Disposing the scope disposes the container and every service it resolved, including
             // the contexts and Redis clients.
@@ -137,7 +137,7 @@ namespace BRIVELIN.Common.Base
 
             execBeforeScope?.Invoke(services);
 
-            services.InjetServices(tenantId);
+            services.InjectServices(tenantId);
 
             using var scope = BuildLifetimeScope(services);
             await (execInScope?.Invoke(scope, tenantId) ?? Task.CompletedTask);

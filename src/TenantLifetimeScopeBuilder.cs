@@ -29,7 +29,7 @@ namespace BRIVELIN.Common.Base
         /// Registers the shared infrastructure into a fresh per-tenant collection; both connection
         /// strings must exist or this throws before any DbContext is registered.
         /// </summary>
-        private static void InjetServices(this IServiceCollection services, Guid tenantId)
+        private static void InjectServices(this IServiceCollection services, Guid tenantId)
         {
             // The root configuration and CAP publisher are reused as singletons, so the tenant
             // scope publishes through the same CAP instance as the root container.
@@ -107,9 +107,7 @@ namespace BRIVELIN.Common.Base
             builder.RegisterModule();
 
             //构建 容器生命周期对象
-            var buildedContainerScope = builder.Build();
-
-            return buildedContainerScope;
+            return builder.Build();
         }
 
         /// <summary>
@@ -144,7 +142,7 @@ namespace BRIVELIN.Common.Base
 
         }
         /// <summary>
-        /// Caller registrations run first, so the TryAdd calls in InjetServices keep any
+        /// Caller registrations run first, so the TryAdd calls in InjectServices keep any
         /// configuration or publisher the caller already added.
         /// </summary>
         public static void Build(Guid tenantId, Action<ILifetimeScope, Guid> execInScope, Action<IServiceCollection>? execBeforeScope = null)
@@ -155,7 +153,7 @@ namespace BRIVELIN.Common.Base
             {
                 execBeforeScope(services);
             }
-            services.InjetServices(tenantId);
+            services.InjectServices(tenantId);
 
             // Disposing the container at the end releases the tenant DbContexts and other scoped
             // services; nothing resolved from it should outlive the callback.
@@ -174,7 +172,7 @@ namespace BRIVELIN.Common.Base
 
             IServiceCollection services = new ServiceCollection();
             execBeforeScope?.Invoke(services);
-            services.InjetServices(tenantId);
+            services.InjectServices(tenantId);
 
             using (ILifetimeScope scope = BuildLifetimeScope(services))
             {
