@@ -81,11 +81,11 @@ namespace BRIVELIN.Common.Base.Helpers
 			var properties = def.GetType().GetProperties().Where(t => t.Name.ToLower() != "id");
 			var colList = properties.Select(t => t.Name).ToList();
 
-			var t1 = def.GetType().GetCustomAttribute<TableAttribute>();
-			if (t1 == null)
+			var tableAttribute = def.GetType().GetCustomAttribute<TableAttribute>();
+			if (tableAttribute == null)
 			{
 				throw new BRIVELINException("未找到Table定义:" + def.GetType().FullName);
-			};
+			}
 
 			// SQL Server 单条语句最多支持2100个参数，按批次拆分执行
 			const int maxParameterCount = 2000;
@@ -96,7 +96,7 @@ namespace BRIVELIN.Common.Base.Helpers
 
 			foreach (var batch in entityList.Chunk(batchSize))
 			{
-				var sb = new StringBuilder($"INSERT INTO " + t1.Name + " ");
+				var sb = new StringBuilder("INSERT INTO " + tableAttribute.Name + " ");
 				sb.Append($"({string.Join(",", colList)})");
 				sb.AppendLine("VALUES");
 
@@ -127,14 +127,14 @@ namespace BRIVELIN.Common.Base.Helpers
 		{
 			var properties = entity.GetType().GetProperties().Where(t => t.Name.ToLower()!="id");
             var colList = properties.Select(t=>t.Name).ToList();
-			var t1 = entity.GetType().GetCustomAttribute<TableAttribute>();
+			var tableAttribute = entity.GetType().GetCustomAttribute<TableAttribute>();
 
-			if (t1 == null)
+			if (tableAttribute == null)
 			{
 				throw new BRIVELINException("未找到Table定义:" + entity.GetType().FullName);
-			};
+			}
 
-			var sb = new StringBuilder($"INSERT INTO " + t1.Name + " ");
+			var sb = new StringBuilder("INSERT INTO " + tableAttribute.Name + " ");
 			sb.Append($"({string.Join(",", colList)})");
             sb.AppendLine("VALUES");
 			var insertSqlValueList = new List<string>();
