@@ -45,12 +45,12 @@ namespace BRIVELIN.Common.Base.Services.Implement
             string domainKey = domain.ToDescription();
             string key = "AppSettings:" + domainKey;
 
-            string origilUrl = _configuration.GetSection(key)?.Value;
-            if (string.IsNullOrEmpty(origilUrl))
+            string originalUrl = _configuration.GetSection(key)?.Value;
+            if (string.IsNullOrEmpty(originalUrl))
             {
                 throw new ArgumentException("站点配置URL未找到，请在appsettings.json中配置AppSettings:" + domainKey);
             }
-            return origilUrl;
+            return originalUrl;
         }
         /// <summary>
         /// With a domain, a leading slash is trimmed so "/a" and "a" both become "base/a"; without
@@ -211,12 +211,11 @@ namespace BRIVELIN.Common.Base.Services.Implement
         {
             var client = _httpClientFactory.CreateClient();
             var reqBody = JsonConvert.SerializeObject(param, new JsonConverter[] { new IsoDateTimeConverter { DateTimeFormat = "yyyy-MM-dd HH:mm:ss" } });
-            HttpMethod method = HttpMethod.Post;
 
             var reqId = Guid.NewGuid().ToString("N");
             _logger.LogInformation($"[{reqId}]请求地址：{url},请求参数：{HideSecrets(reqBody)}");
 
-            var request = new HttpRequestMessage(method, url);
+            var request = new HttpRequestMessage(HttpMethod.Post, url);
 
             request.Content = new StringContent(reqBody, Encoding.UTF8, "application/json");
 

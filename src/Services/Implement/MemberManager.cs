@@ -229,13 +229,13 @@ public class MemberManager : IMemberManager, IDependency
         }
     }
 
-    private static string CreateNo19(string prdfix)
+    private static string CreateNo19(string prefix)
     {
         // 14 digits of time down to hundredths of a second plus 5 random digits plus the 1-letter
         // prefix make 20 characters.
         var now = DateTime.Now.ToString("yyMMddHHmmssff");
         var randomNo = GetRandomNum(5);
-        return prdfix + now + randomNo;
+        return prefix + now + randomNo;
     }
 
     /// <summary>
@@ -247,11 +247,11 @@ public class MemberManager : IMemberManager, IDependency
     {
         // The shared generator is seeded once, so calls made in the same tick still get
         // different digits.
-        var Random = System.Random.Shared;
+        var random = Random.Shared;
         string code = "";
         for (int i = 0; i < len; i++)
         {
-            code += Random.Next(0, 10).ToString();
+            code += random.Next(0, 10).ToString();
         }
         return code;
     }

@@ -94,8 +94,8 @@ ORDER BY order_index
 ;";
             // Only the first row is used. When several terminals qualify, order_index decides
             // which merchant and terminal the payment goes to.
-            var listAgv = _repository.SqlQuery<PaySettingDto>(sql, param);
-            return listAgv.FirstOrDefault();
+            var paySettingList = _repository.SqlQuery<PaySettingDto>(sql, param);
+            return paySettingList.FirstOrDefault();
         }
 
         /// <summary>

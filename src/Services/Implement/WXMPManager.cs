@@ -104,11 +104,11 @@ namespace BRIVELIN.Common.Base.Services.Implement
                     capPublisher.PublishWrap("push.template.msg", tm);
                     return true;
                 }
-                catch (Exception exe)
+                catch (Exception ex)
                 {
                     // Only the message is logged. Any dedup key already set stays in place, so a
                     // retry inside the window is dropped.
-                    logger.LogError("推送模板消息发生异常：" + exe.Message);
+                    logger.LogError("推送模板消息发生异常：" + ex.Message);
                     return false;
                 }
             }
